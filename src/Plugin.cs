@@ -421,10 +421,10 @@ namespace SeaShanty4Heim
             float[] samples = new float[byteCount / 2];
             for (int i = 0; i < samples.Length; i++)
             {
-                int at2 = data + i * 2;
+                int sampleAt = data + i * 2;
                 // Two little-endian bytes form a signed short, and dividing by 32768 maps
                 // -32768..32767 onto -1.0 up to just under 1.0.
-                samples[i] = (short)(wav[at2] | (wav[at2 + 1] << 8)) / 32768f;
+                samples[i] = (short)(wav[sampleAt] | (wav[sampleAt + 1] << 8)) / 32768f;
             }
             return samples;
         }
