@@ -470,16 +470,16 @@ namespace SeaShanty4Heim
             }
         }
 
-        // The ancestor of a0 that sits beside an ancestor of b0 under the same
-        // parent: the row holding a0.
-        private static Transform RowOf(Transform a0, Transform b0)
+        // The ancestor of control that sits beside an ancestor of neighbour under the same
+        // parent: the row holding control.
+        private static Transform RowOf(Transform control, Transform neighbour)
         {
-            // Each ancestor of a0 is tried from the nearest outward, so the lowest ancestor
-            // sharing a parent with some ancestor of b0 is returned, which is the row holding a0
-            // without its neighbour.
-            for (Transform a = a0; a != null; a = a.parent)
+            // Each ancestor of control is tried from the nearest outward, so the lowest ancestor
+            // sharing a parent with some ancestor of neighbour is returned, which is the row
+            // holding control without its neighbour.
+            for (Transform a = control; a != null; a = a.parent)
             {
-                for (Transform b = b0; b != null; b = b.parent)
+                for (Transform b = neighbour; b != null; b = b.parent)
                 {
                     if (a != b && a.parent != null && a.parent == b.parent)
                     {
@@ -487,8 +487,8 @@ namespace SeaShanty4Heim
                     }
                 }
             }
-            // With no common parent, the fallback is a0's parent, or a0 itself at the root.
-            return a0.parent == null ? a0 : a0.parent;
+            // With no common parent, the fallback is control's parent, or control itself at the root.
+            return control.parent == null ? control : control.parent;
         }
 
         private static void Build(SettingsGui.AudioSettings settings)
